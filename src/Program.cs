@@ -30,7 +30,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using InputKey = System.Windows.Input.Key;
 using Path = System.IO.Path;
 
 namespace PacificCity {
@@ -106,13 +105,13 @@ namespace PacificCity {
 				Window.Icon = Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
 				Window.Icon.Freeze();
 			}
-			play = Key("Play");
+			play = FindButton("Play");
 			quiet = Find<CheckBox>("Quiet");
 			diagnostic = Find<CheckBox>("Diagnostic");
 			minimize = Find<CheckBox>("MinimizeOnPlay");
 			// This order is the order the gamepad moves focus through in ControllerInput.
-			actions = new ButtonBase[] { play, Key("Files"), Key("Options"), Key("Back"), quiet, minimize, diagnostic,
-				Key("CheckUpdates"), Key("Prepare"), Key("Refresh"), Key("Folder"), Key("Log"), Key("Minimize"), Key("Close") };
+			actions = new ButtonBase[] { play, FindButton("Files"), FindButton("Options"), FindButton("Back"), quiet, minimize, diagnostic,
+				FindButton("CheckUpdates"), FindButton("Prepare"), FindButton("Refresh"), FindButton("Folder"), FindButton("Log"), FindButton("Minimize"), FindButton("Close") };
 			LoadPreferences();
 			quiet.Click += delegate { UpdateMotion(); SavePreferences(); };
 			minimize.Click += delegate { SavePreferences(); };
@@ -126,27 +125,27 @@ namespace PacificCity {
 				item.MouseEnter += delegate { Select(target); };
 				item.GotKeyboardFocus += delegate { Select(target); };
 			}
-			Key("Back").Click += delegate { Navigate("Home"); };
-			Key("Refresh").Click += delegate { CheckFiles(); };
+			FindButton("Back").Click += delegate { Navigate("Home"); };
+			FindButton("Refresh").Click += delegate { CheckFiles(); };
 			if (portable) {
-				Key("Refresh").Width = 252;
-				Key("Prepare").Visibility = Visibility.Visible;
-				Key("Prepare").Click += delegate { PrepareFiles(); };
-				Key("CheckUpdates").Visibility = Visibility.Visible;
-				Key("CheckUpdates").Click += delegate { CheckUpdates(); };
+				FindButton("Refresh").Width = 252;
+				FindButton("Prepare").Visibility = Visibility.Visible;
+				FindButton("Prepare").Click += delegate { PrepareFiles(); };
+				FindButton("CheckUpdates").Visibility = Visibility.Visible;
+				FindButton("CheckUpdates").Click += delegate { CheckUpdates(); };
 			}
-			Key("Folder").Click += delegate { Open(FolderPath()); };
-			Key("Log").Click += delegate { Open(log); };
-			Key("Minimize").Click += delegate { Window.WindowState = WindowState.Minimized; };
-			Key("Close").Click += delegate { Window.Close(); };
+			FindButton("Folder").Click += delegate { Open(FolderPath()); };
+			FindButton("Log").Click += delegate { Open(log); };
+			FindButton("Minimize").Click += delegate { Window.WindowState = WindowState.Minimized; };
+			FindButton("Close").Click += delegate { Window.Close(); };
 			Find<Border>("TitleBar").MouseLeftButtonDown += delegate(object sender, MouseButtonEventArgs e) {
-				if (e.ButtonState == MouseButtonState.Pressed && !Key("Close").IsMouseOver && !Key("Minimize").IsMouseOver) Window.DragMove();
+				if (e.ButtonState == MouseButtonState.Pressed && !FindButton("Close").IsMouseOver && !FindButton("Minimize").IsMouseOver) Window.DragMove();
 			};
 			Window.PreviewKeyDown += delegate(object sender, KeyEventArgs e) {
 				// Unmodified keys are checked against recent gamepad input first; Escape and Back
 				// only leave a subpage and stay unhandled on Home.
 				if (Keyboard.Modifiers == ModifierKeys.None && DuplicateInput(e.Key, false, e.IsRepeat)) e.Handled = true;
-				else if (e.Key == InputKey.Escape || e.Key == InputKey.Back) {
+				else if (e.Key == Key.Escape || e.Key == Key.Back) {
 					if (current != "Home") { Navigate("Home"); e.Handled = true; }
 				}
 			};
@@ -158,7 +157,7 @@ namespace PacificCity {
 				started = true;
 				watch.Start();
 				UpdateMotion();
-				(play.IsEnabled ? play : Key("Files")).Focus();
+				(play.IsEnabled ? play : FindButton("Files")).Focus();
 			};
 			Window.StateChanged += delegate { UpdateMotion(); };
 			// Re-polls at once so the status is current after the user switches back.
@@ -231,12 +230,12 @@ namespace PacificCity {
 
 		internal bool DuplicateInput(Key key, bool pad, bool repeat = false) {
 			// XInput and the keyboard deliver at the same time.
-			if (key == InputKey.Space) key = InputKey.Return;
+			if (key == Key.Space) key = Key.Return;
 			// Space and Back are folded into Return and Escape so a keyboard key can match the key
 			// the pad produces.
-			if (key == InputKey.Back) key = InputKey.Escape;
+			if (key == Key.Back) key = Key.Escape;
 			// A fresh keyboard press ends the suppression below; pad presses and repeats keep it.
-			if (!pad && !repeat) mappedKey = InputKey.None;
+			if (!pad && !repeat) mappedKey = Key.None;
 			if (repeat && key == mappedKey) return true;
 			var moment = Stopwatch.GetTimestamp();
 			// The same key from the other source within an eighth of a second is a duplicate: pad
@@ -260,18 +259,18 @@ namespace PacificCity {
 			if ((buttons & 12303) == 0 && axis < 10000) armed = true;
 			if (!armed) return;
 			Key key;
-			if ((buttons & 8192) != 0) key = InputKey.Escape;
-			else if ((buttons & 4096) != 0) key = InputKey.Return;
-			else if ((buttons & 1) != 0) key = InputKey.Up;
-			else if ((buttons & 2) != 0) key = InputKey.Down;
-			else if ((buttons & 4) != 0) key = InputKey.Left;
-			else if ((buttons & 8) != 0) key = InputKey.Right;
-			else if (axis >= 18000) key = Math.Abs(y) == axis ? (y > 0 ? InputKey.Up : InputKey.Down) : (x < 0 ? InputKey.Left : InputKey.Right);
+			if ((buttons & 8192) != 0) key = Key.Escape;
+			else if ((buttons & 4096) != 0) key = Key.Return;
+			else if ((buttons & 1) != 0) key = Key.Up;
+			else if ((buttons & 2) != 0) key = Key.Down;
+			else if ((buttons & 4) != 0) key = Key.Left;
+			else if ((buttons & 8) != 0) key = Key.Right;
+			else if (axis >= 18000) key = Math.Abs(y) == axis ? (y > 0 ? Key.Up : Key.Down) : (x < 0 ? Key.Left : Key.Right);
 			else return;
 			// Disarms so a held button or stick gives no further keys until released.
 			armed = false;
 			if (DuplicateInput(key, true)) return;
-			if (key == InputKey.Escape) {
+			if (key == Key.Escape) {
 				if (current != "Home") Navigate("Home");
 				return;
 			}
@@ -280,7 +279,7 @@ namespace PacificCity {
 			if (focusable.Count == 0) return;
 			var focused = FocusManager.GetFocusedElement(Window) as ButtonBase;
 			var position = focusable.IndexOf(focused);
-			if (key == InputKey.Return && position >= 0) {
+			if (key == Key.Return && position >= 0) {
 				var check = focused as CheckBox;
 				// Raising the Click event alone runs the handlers without toggling, so a CheckBox
 				// is flipped here first; an unset state becomes checked.
@@ -288,7 +287,7 @@ namespace PacificCity {
 				focused.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent, focused));
 				return;
 			}
-			var direction = key == InputKey.Up || key == InputKey.Left ? -1 : 1;
+			var direction = key == Key.Up || key == Key.Left ? -1 : 1;
 			// Moves with wraparound, so with five items Up from the first gives (0-1+5)%5 = 4;
 			// with nothing focused the first item is chosen.
 			FocusManager.SetFocusedElement(Window, focusable[position < 0 ? 0 : (position + direction + focusable.Count) % focusable.Count]);
@@ -299,7 +298,7 @@ namespace PacificCity {
 			return (T)Window.FindName(name);
 		}
 
-		private Button Key(string name) {
+		private Button FindButton(string name) {
 			return Find<Button>(name);
 		}
 
@@ -400,14 +399,14 @@ namespace PacificCity {
 				// Forces layout now, because Select does nothing until the buttons are arranged.
 				main.UpdateLayout();
 				// Returns focus to the button that opened the page that was left.
-				var restored = previous == "Home" ? play : Key(previous);
+				var restored = previous == "Home" ? play : FindButton(previous);
 				if (restored.IsEnabled) restored.Focus();
 				Select(restored);
 			} else {
 				// The heading reuses the label of the button named after the page.
-				Find<TextBlock>("Heading").Text = Key(page).Content.ToString();
+				Find<TextBlock>("Heading").Text = FindButton(page).Content.ToString();
 				if (page == "Files" && !loading) CheckFiles();
-				Key("Back").Focus();
+				FindButton("Back").Focus();
 			}
 			if (portable) ShowStatus();
 			// Page fades run only while animations are on.
@@ -444,10 +443,10 @@ namespace PacificCity {
 			Find<TextBlock>("Status").Text = station;
 			Find<Ellipse>("Signal").Fill = running ? Cyan : problem != null ? Brushes.Orange : new SolidColorBrush(Color.FromRgb(76, 249, 192));
 			// File.Exists is false for a null path, so the button also hides when no log is set.
-			Key("Log").Visibility = File.Exists(log) ? Visibility.Visible : Visibility.Collapsed;
-			Key("Folder").IsEnabled = Directory.Exists(FolderPath());
-			Key("Refresh").IsEnabled = !loading;
-			Key("Prepare").IsEnabled = !running && !loading;
+			FindButton("Log").Visibility = File.Exists(log) ? Visibility.Visible : Visibility.Collapsed;
+			FindButton("Folder").IsEnabled = Directory.Exists(FolderPath());
+			FindButton("Refresh").IsEnabled = !loading;
+			FindButton("Prepare").IsEnabled = !running && !loading;
 		}
 
 		private void Package(string label, string state) {
@@ -503,7 +502,7 @@ namespace PacificCity {
 		}
 
 		private async void CheckUpdates() {
-			var button = Key("CheckUpdates");
+			var button = FindButton("CheckUpdates");
 			var result = Find<TextBox>("UpdateResult");
 			button.IsEnabled = false;
 			result.Visibility = Visibility.Visible;
