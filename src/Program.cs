@@ -83,7 +83,7 @@ namespace PacificCity {
 		/// Whether the animations are currently running, so UpdateMotion only starts or stops them
 		/// when this changes.
 		/// </summary>
-		private bool playing;
+		private bool animating;
 		private bool loading;
 		private bool started;
 		private Button selection;
@@ -347,13 +347,13 @@ namespace PacificCity {
 			var active = started && Window.IsActive && !(reduced || quiet.IsChecked == true) && Window.WindowState != WindowState.Minimized;
 			var glint = Find<FrameworkElement>("Glint");
 			// Leaves early when nothing changed, so running animations are not restarted.
-			if (active == playing) return;
-			playing = active;
+			if (active == animating) return;
+			animating = active;
 			if (!active) {
 				glint.BeginAnimation(Canvas.LeftProperty, null);
 				glint.Visibility = Visibility.Hidden;
 				Find<System.Windows.Shapes.Path>("Marker").BeginAnimation(Canvas.TopProperty, null);
-				// Puts the marker back on the selection without animation, because playing is now
+				// Puts the marker back on the selection without animation, because animating is now
 				// false.
 				Select(selection ?? play);
 				Find<FrameworkElement>("Beacon").BeginAnimation(UIElement.OpacityProperty, null);
@@ -379,7 +379,7 @@ namespace PacificCity {
 			// FillBehavior.Stop lets that value show when the new one ends.
 			marker.BeginAnimation(Canvas.TopProperty, null);
 			Canvas.SetTop(marker, top);
-			if (playing && top != previous)
+			if (animating && top != previous)
 				marker.BeginAnimation(Canvas.TopProperty, new DoubleAnimation(previous, top, TimeSpan.FromMilliseconds(160)) {
 					EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }, FillBehavior = FillBehavior.Stop });
 		}
@@ -410,7 +410,7 @@ namespace PacificCity {
 			}
 			if (portable) ShowStatus();
 			// Page fades run only while animations are on.
-			if (!playing) return;
+			if (!animating) return;
 			(home ? main : panel).BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(.30, 1, TimeSpan.FromMilliseconds(180)) { FillBehavior = FillBehavior.Stop });
 		}
 
@@ -435,12 +435,12 @@ namespace PacificCity {
 			UpdateController();
 			// The first match wins: running, then preparing, then a file problem, then a pending
 			// diagnostic run.
-			var station = running ? "Game running" : loading ? "Preparing files" : problem != null ? "Check game files" : diagnostic.IsChecked == true ? "Diagnostic run ready" : "Ready to play";
+			var status = running ? "Game running" : loading ? "Preparing files" : problem != null ? "Check game files" : diagnostic.IsChecked == true ? "Diagnostic run ready" : "Ready to play";
 			play.IsEnabled = problem == null && !running && !loading;
 			play.Content = running ? "Playing" : "Play";
 			play.Tag = running ? "\uE7FC" : "\uE768";
-			Find<FrameworkElement>("Glint").Visibility = playing && play.IsEnabled ? Visibility.Visible : Visibility.Hidden;
-			Find<TextBlock>("Status").Text = station;
+			Find<FrameworkElement>("Glint").Visibility = animating && play.IsEnabled ? Visibility.Visible : Visibility.Hidden;
+			Find<TextBlock>("Status").Text = status;
 			Find<Ellipse>("Signal").Fill = running ? Cyan : problem != null ? Brushes.Orange : new SolidColorBrush(Color.FromRgb(76, 249, 192));
 			// File.Exists is false for a null path, so the button also hides when no log is set.
 			FindButton("Log").Visibility = File.Exists(log) ? Visibility.Visible : Visibility.Collapsed;
