@@ -66,7 +66,7 @@ namespace PacificCity {
 		/// Slot of the pad being read, or -1 while all four slots are scanned.
 		/// </summary>
 		private int padIndex = -1;
-		private Key mappedKey;
+		private Key suppressedKey;
 		private long lastInput;
 		private string current = "Home";
 		/// <summary>
@@ -235,14 +235,14 @@ namespace PacificCity {
 			// the pad produces.
 			if (key == Key.Back) key = Key.Escape;
 			// A fresh keyboard press ends the suppression below; pad presses and repeats keep it.
-			if (!pad && !repeat) mappedKey = Key.None;
-			if (repeat && key == mappedKey) return true;
+			if (!pad && !repeat) suppressedKey = Key.None;
+			if (repeat && key == suppressedKey) return true;
 			var moment = Stopwatch.GetTimestamp();
 			// The same key from the other source within an eighth of a second is a duplicate: pad
 			// Return, then keyboard Return 50 ms later, returns true and marks Return, so its
 			// auto-repeats are dropped too.
 			if (lastKey == key && lastPad != pad && moment - lastInput < Stopwatch.Frequency / 8) {
-				mappedKey = key;
+				suppressedKey = key;
 				return true;
 			}
 			lastKey = key;
@@ -316,8 +316,8 @@ namespace PacificCity {
 				var lines = File.ReadAllLines(preferences);
 				quiet.IsChecked = lines.Contains("reduce_motion=1");
 				minimize.IsChecked = !lines.Contains("minimize=0");
-			} catch (Exception problem) {
-				Error("Could not read launcher settings.", problem);
+			} catch (Exception error) {
+				Error("Could not read launcher settings.", error);
 			}
 		}
 
@@ -334,7 +334,7 @@ namespace PacificCity {
 					File.Replace(destination, preferences, null);
 				else
 					File.Move(destination, preferences);
-			} catch (Exception problem) { Error("Settings will only apply until the launcher closes.", problem); }
+			} catch (Exception error) { Error("Settings will only apply until the launcher closes.", error); }
 		}
 
 		private void UpdateMotion() {
@@ -490,8 +490,8 @@ namespace PacificCity {
 				// The helper reports progress through the callback, which replaces the status
 				// text.
 				await Runtime.RunHelper(start, text => status.Text = text);
-			} catch (Exception problem) {
-				Error("Could not prepare game files.", problem);
+			} catch (Exception error) {
+				Error("Could not prepare game files.", error);
 			} finally {
 				// Runs on success and failure: the log path is kept for a diagnostic run, loading
 				// is cleared and the files are checked again, which re-enables the buttons.
@@ -513,9 +513,9 @@ namespace PacificCity {
 				// its message in orange.
 				result.Text = await Runtime.RunHelper(Runtime.UpdateStart(root), null, 20000)
 					?? "No update information received. Try again.";
-			} catch (Exception problem) {
+			} catch (Exception error) {
 				result.Foreground = Brushes.Orange;
-				result.Text = problem.Message;
+				result.Text = error.Message;
 			} finally {
 				button.IsEnabled = true;
 			}
@@ -525,7 +525,7 @@ namespace PacificCity {
 			try {
 				// Shell execute lets Windows open a folder or a log file with its default program.
 				Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
-			} catch (Exception problem) { Error("Could not open this item.", problem); }
+			} catch (Exception error) { Error("Could not open this item.", error); }
 		}
 
 		private void Launch() {
@@ -555,9 +555,9 @@ namespace PacificCity {
 				// Enabled only after the handler is attached.
 				process.EnableRaisingEvents = true;
 				if (hide) Window.WindowState = WindowState.Minimized;
-			} catch (Exception problem) {
+			} catch (Exception error) {
 				// CheckFiles refreshes the status before the message box blocks.
-				CheckFiles(); Error("Could not start Crackdown.", problem);
+				CheckFiles(); Error("Could not start Crackdown.", error);
 			} finally {
 				loading = false;
 				ShowStatus();
