@@ -118,12 +118,11 @@ namespace PacificCity {
 			diagnostic.Click += delegate { ShowStatus(); };
 			play.Click += delegate { Launch(); };
 			foreach (Button item in Find<StackPanel>("Choices").Children) {
-				var target = item;
 				// A button's name doubles as the page name, so Navigate can show the matching page
 				// and later refocus the button.
-				if (item != play) item.Click += delegate { Navigate(target.Name); };
-				item.MouseEnter += delegate { Select(target); };
-				item.GotKeyboardFocus += delegate { Select(target); };
+				if (item != play) item.Click += delegate { Navigate(item.Name); };
+				item.MouseEnter += delegate { Select(item); };
+				item.GotKeyboardFocus += delegate { Select(item); };
 			}
 			FindButton("Back").Click += delegate { Navigate("Home"); };
 			FindButton("Refresh").Click += delegate { CheckFiles(); };
@@ -486,10 +485,9 @@ namespace PacificCity {
 			status.Text = "Checking files in assets…";
 			status.ToolTip = null;
 			try {
-				var start = Runtime.PrepareStart(root, diagnosticMode);
 				// The helper reports progress through the callback, which replaces the status
 				// text.
-				await Runtime.RunHelper(start, text => status.Text = text);
+				await Runtime.RunHelper(Runtime.PrepareStart(root, diagnosticMode), text => status.Text = text);
 			} catch (Exception error) {
 				Error("Could not prepare game files.", error);
 			} finally {
@@ -579,10 +577,9 @@ namespace PacificCity {
 					return 0;
 				}
 				try {
-					var application = new Application();
 					// The exit code comes from Application.Run; any exception from startup or the
 					// window is shown and gives exit code 1.
-					return application.Run(new Launcher(AppDomain.CurrentDomain.BaseDirectory).Window);
+					return new Application().Run(new Launcher(AppDomain.CurrentDomain.BaseDirectory).Window);
 				} catch (Exception error) {
 					MessageBox.Show(error.GetBaseException().Message, "Crackdown Launcher", MessageBoxButton.OK, MessageBoxImage.Error);
 					return 1;
