@@ -7,17 +7,13 @@
  * ControllerInput turns buttons and stick into keys, and DuplicateInput drops a key that arrives
  * from both sources at once. Main allows one instance through a named mutex and runs the window.
  */
-using Microsoft.Win32;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
